@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
+
+namespace Plugins.AutoDeskInventor;
+
+[DocumentRetreiver(DocumentCacheOption = DocumentCacheOption.NoCache)]
+public class InventorRetriever : DocumentRetreiverBase
+{
+	protected override bool CheckForProcess(ApplicationInfo application)
+	{
+		// Matches the process name exactly with a culture-sensitive, case-sensitive comparison, so
+		// a differently cased name is not treated as this application.
+		return string.Equals(application.ProcessName, "Inventor", StringComparison.CurrentCulture);
+	}
+
+    public InventorRetriever()
+	{
+	}
+
+	// COM error RPC_E_SERVERCALL_RETRYLATER.
+	private const uint RPC_E_SERVERCALL_RETRYLATER = 0x8001010A;
+
+	/// <summary>
+	/// Reads the active document of the running Inventor instance via its
+	/// COM API.
+	/// Returns null when the active document has no file name.
+	/// </summary>
+	private DocumentInfo? GetDocumentInfoFromProcess()
+	{
+		dynamic inventor = null;
+		try
+		{
+			inventor = Finkit.ManicTime.Common.Win32.COM.MarshalEx.GetActiveObject("Inventor.Application");
+
+			dynamic activeDoc = Finkit.ManicTime.Common.Win32.COM.ReflectionDynamicWrapperExtension.AsDynamic(inventor).ActiveDocument;
+			dynamic fullFileName = Finkit.ManicTime.Common.Win32.COM.ReflectionDynamicWrapperExtension.AsDynamic(activeDoc).FullFileName;
+
+			// Covers a document that has no file name, such as one not yet saved; no entry is
+			// reported for it.
+			if (string.IsNullOrEmpty(fullFileName))
+				return null;
+
+			var docInfo = new DocumentInfo
+			{
+				DocumentGroupName = (string)Path.GetFileName(fullFileName),
+				DocumentName      = (string)fullFileName
+			};
+
+			docInfo.DocumentType = "Inventor";
+
+			return docInfo;
+		}
+		finally
+		{
+			// Releases the application object even when reading the document throws, so the
+			// reference is not held until finalization.
+			if (inventor != null)
+				Marshal.ReleaseComObject(inventor);
+		}
+	}
+
+	private readonly Dictionary<string, DocumentInfo> documentInfoByHandle = new Dictionary<string, DocumentInfo>();
+}

@@ -1,0 +1,154 @@
+using System.Runtime.CompilerServices;
+using Oblatix.ManicTime.Client.Timelines.Messaging;
+using Oblatix.ManicTime.Shared.Helpers;
+using ManicTime.Office365Calendar;
+using ManicTime.Office365Calendar.Models;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar;
+
+public class Office365CalendarService
+{
+    private readonly Office365Authentication _authentication;
+
+    private readonly Office365Credentials _globCredentials;
+
+    private readonly TimelinesMessageClient _timelinesMessageClient;
+    private readonly DataAccessApi _dataAccessApi;
+
+    public Office365CalendarService(
+        Office365Credentials globCredentials,
+        Office365Authentication authentication,
+        TimelinesMessageClient timelinesMessageClient,
+        DataAccessApi dataAccessApi)
+    {
+        _globCredentials = globCredentials;
+        _authentication = authentication;
+        _timelinesMessageClient = timelinesMessageClient;
+        _dataAccessApi = dataAccessApi;
+    }
+
+    public async IAsyncEnumerable<CalendarWithItems> GetSelectedCalendarsWithItems(
+        DateTime from,
+        DateTime to,
+        ExchangeCalendarTimeline timeline = null)
+    {
+        // Renews before any token is read, because every call below reads the access token from
+        // the shared credentials.
+        await RefreshCredentialsOnDemand(timeline).ConfigureAwait(false);
+
+        var calendarData = await _dataAccessApi.GetCalendars(_globCredentials.AccessToken).ConfigureAwait(false);
+
+        string[] selectedCalendars = timeline?.SelectedCalendars;
+
+        List<Office365CalendarData> enumeratorData;
+
+        // When the timeline names calendars, only those are loaded; an absent or empty selection
+        // falls back to the default calendars.
+        if (!selectedCalendars.IsNullOrEmpty())
+        {
+            enumeratorData = calendarData.Where(x => selectedCalendars.Contains(x.Id)).ToList();
+        }
+        else
+        {
+            enumeratorData = calendarData.Where(x => x.IsDefault).ToList();
+        }
+
+        foreach (var calendarData1 in enumeratorData)
+        {
+            // All items for one calendar are collected before it is yielded, so each result
+            // carries its complete item list for the range.
+            var sd = await GetCalendarItemsAsync(calendarData1.Id, from, to).ToArrayAsync().ConfigureAwait(false);
+
+            yield return new(calendarData1, sd);
+        }
+
+        async IAsyncEnumerable<CalendarItem> GetCalendarItemsAsync(string calendarId, DateTime itemsFrom, DateTime itemsTo)
+        {
+            await foreach (var item in _dataAccessApi.GetCalendarItemsForCalendar(_globCredentials.AccessToken, calendarId, itemsFrom, itemsTo).ConfigureAwait(false))
+            {
+                yield return item;
+            }
+        }
+    }
+
+    public async Task<Office365CalendarData[]> GetCalendars(ExchangeCalendarTimeline timeline = null)
+    {
+        await RefreshCredentialsOnDemand(timeline).ConfigureAwait(false);
+
+        var entry = await _dataAccessApi.GetCalendars(_globCredentials.AccessToken).ConfigureAwait(false);
+
+        return entry;
+    }
+
+    public async Task<Office365CalendarViewModelItem[]> GetCalendarViewModelItems()
+    {
+        // Called without a timeline, so a renewal here is not saved to any timeline.
+        var entry = await GetCalendars().ConfigureAwait(false);
+
+        return entry.Select(x => new Office365CalendarViewModelItem
+            {
+                Id = x.Id,
+                Name = x.Name,
+                IsChecked = true,
+                CalendarColor = Oblatix.ManicTime.Client.Main.Logic.ClientColorHelper.FromArgb(x.Color.IsNullOrEmpty() ? ManicTime.Office365Calendar.Office365DefaultCalendarColor.Get() : ColorHelper.ToArgb(x.Color))
+            })
+            .ToArray();
+    }
+
+    public async Task<Office365TimeZone> GetTimezoneSetting(
+        ExchangeCalendarTimeline timeline = null)
+    {
+        await RefreshCredentialsOnDemand(timeline).ConfigureAwait(false);
+
+        var entry = await _dataAccessApi.GetCalendarTimeZoneSetting(_globCredentials.AccessToken).ConfigureAwait(false);
+
+        return entry;
+    }
+
+    private async Task RefreshCredentialsOnDemand(ExchangeCalendarTimeline timeline, CancellationToken cancellationToken = default)
+    {
+        var expiryTime = TimeSpan.FromMinutes(5);
+
+        // Renews when the token has expired or expires within the next five minutes, so a token
+        // that is still valid here cannot lapse during the calls that follow.
+        if (_globCredentials.ValidUntilUtc < DateTime.UtcNow.Add(expiryTime))
+        {
+            // With no cached token state there is nothing to renew silently, so the user has to
+            // sign in again.
+            if (_globCredentials.SerializedTokenCache == null)
+            {
+                // This is a user interactive login.
+                await _authentication.AuthenticateAsync(cancellationToken).ConfigureAwait(false);
+            }
+            else
+            {
+                // This is non-interactive.
+                await _authentication
+                    .RefreshTokenSilentlyAsync(force: false, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+
+            // The renewed session is only written back when a timeline is given; calls without one
+            // renew the shared credentials alone.
+            if (timeline != null)
+            {
+                SaveSession(timeline);
+            }
+        }
+    }
+
+    private void SaveSession(ExchangeCalendarTimeline timeline)
+    {
+        timeline.AccessToken = _globCredentials.AccessToken;
+        timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_globCredentials.ValidUntilUtc);
+        // The token cache bytes are stored on the timeline widened to one int per byte.
+        timeline.SerializedTokenCache = _globCredentials.SerializedTokenCache.Select(x => (int)x).ToArray();
+        timeline.SerializedTokenCacheFormat = _globCredentials.SerializedTokenCacheFormat;
+
+        // Blocks on the save, and the returned timestamp is copied back so the in-memory timeline
+        // matches the stored one.
+        var Timelime = _timelinesMessageClient.SaveTimeline(timeline, default).Result;
+
+        timeline.Timestamp = Timelime.Timestamp;
+    }
+}

@@ -1,0 +1,17 @@
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Main.Events;
+using System.Windows;
+using System.Windows.Media.Animation;
+
+namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
+{
+    public partial class AddOutlookCalendarSourceTimelineView : ViewControl
+    {
+        public AddOutlookCalendarSourceTimelineView()
+        {
+            // Loads the XAML markup; the view declares no content of its own beyond the base
+            // control.
+            InitializeComponent();
+        }
+    }
+}
