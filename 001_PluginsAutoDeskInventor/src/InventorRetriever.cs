@@ -64,4 +64,23 @@ public class InventorRetriever : DocumentRetreiverBase
 	}
 
 	private readonly Dictionary<string, DocumentInfo> documentInfoByHandle = new Dictionary<string, DocumentInfo>();
+
+	/// <summary>
+	/// Keeps the document read for each window; while Inventor is too busy to answer, the one
+	/// kept for the window is returned.
+	/// </summary>
+	protected override DocumentInfo GetDocumentFromProcess(ApplicationInfo application)
+	{
+		string handle = application.WindowHandle.ToString();
+		try
+		{
+			DocumentInfo documentInfo = GetDocumentInfoFromProcess();
+			documentInfoByHandle[handle] = documentInfo;
+			return documentInfo;
+		}
+		catch (COMException exception) when ((uint)exception.ErrorCode == RPC_E_SERVERCALL_RETRYLATER)
+		{
+			return documentInfoByHandle.GetValueOrDefault(handle);
+		}
+	}
 }

@@ -24,6 +24,25 @@ namespace Plugins.Visio
         }
 
         /// <summary>
+        /// Keeps the document read for each window; while Visio is too busy to answer, the one
+        /// kept for the window is returned.
+        /// </summary>
+        protected override DocumentInfo GetDocumentFromProcess(ApplicationInfo application)
+        {
+            string handle = application.WindowHandle.ToString();
+            try
+            {
+                DocumentInfo info = GetActiveDocument();
+                documentCache[handle] = info;
+                return info;
+            }
+            catch (COMException exception) when ((uint)exception.ErrorCode == ServerCallRetryLater)
+            {
+                return documentCache.GetValueOrDefault(handle);
+            }
+        }
+
+        /// <summary>
         /// Returns null when the check on the document path succeeds. Otherwise it returns the
         /// path, the value derived from it and a fixed type string.
         /// </summary>

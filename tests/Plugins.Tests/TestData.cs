@@ -1,0 +1,6 @@
+namespace Plugins.Tests;
+
+internal static class TestData
+{
+    public static string NewFolder() => Directory.CreateTempSubdirectory("plugins-tests-").FullName;
+}
