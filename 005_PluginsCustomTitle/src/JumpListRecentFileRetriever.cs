@@ -5,6 +5,7 @@ using System.Text;
 using System.Collections.Concurrent;
 using System.IO;
 using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.TimeProviders;
 using JumpList;
 using JumpList.Automatic;
@@ -17,9 +18,9 @@ namespace Plugins.CustomTitle;
 /// </summary>
 public class JumpListRecentFileRetriever
 {
-    private const string AutomaticDestinationsFolder = "";
-    private const string AutomaticDestinationsPattern = "";
-    private const string ExtensionPrefix = "";
+    private const string AutomaticDestinationsFolder = @"Microsoft\Windows\Recent\AutomaticDestinations";
+    private const string AutomaticDestinationsPattern = "*.automaticDestinations-ms";
+    private const string ExtensionPrefix = ".";
     private const char ExtensionSeparator = '.';
 
     private readonly TimeSpan _oldestCir = TimeSpan.FromDays(7);
@@ -38,6 +39,27 @@ public class JumpListRecentFileRetriever
         IsEnabled = enabled;
         if(enabled)
             RegisterCodePages();
+    }
+
+    /// <summary>
+    /// Searches the list remembered for the process first, then all of them, and remembers the
+    /// list that matched. Returns the file path, or null, and whether the lists could be read.
+    /// </summary>
+    public (string? FilePath, bool Succeeded) GetRecentFilePathDocument(string searchText, int processId)
+    {
+        try
+        {
+            AutomaticDestinationWithTimestamp? destination = GetCachedDestination(processId);
+            var result = destination != null ? FindRecentFile(destination, searchText) : FindRecentFile(searchText);
+            if (result.AppId != null)
+                _applicationIdCache.Set(processId, result.AppId);
+            return (result.FilePath, true);
+        }
+        catch (Exception exception)
+        {
+            ApplicationLog.WriteError(exception);
+            return (null, false);
+        }
     }
 
     private (string? AppId, string? FilePath, DateTimeOffset? LastModified) FindRecentFile(string searchText)
@@ -222,4 +244,10 @@ public class JumpListRecentFileRetriever
             return new FileEntry(filePath, appId, lastWriteTime);
         }
     }
+}
+
+internal static class RecentFileMatchExtensions
+{
+    public static bool IsNull(this (string? AppId, string? FilePath, DateTimeOffset? LastModified) match) =>
+        match.AppId == null && match.FilePath == null && match.LastModified == null;
 }
