@@ -1,5 +1,6 @@
 using ClientPlugins.Timelines.GoogleCalendar;
-using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
@@ -24,5 +25,7 @@ public class GoogleCalendarPluginServiceConfigurator : ManicTime.IServiceConfigu
         services.AddSingleton<GoogleCalendarActivityFetcher>();
         services.AddSingleton<GoogleCalendarImporter>();
         services.AddSingleton<GoogleCalendarDayViewLoader>();
+        // Each add-timeline dialog gets its own page.
+        services.AddTransient<AddGoogleCalendarTimelineViewModel>();
     }
 }

@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Text.Json;
+using ClientPlugins.Timelines.GoogleCalendar;
 using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Client.Timelines.Messaging;
@@ -12,6 +13,8 @@ using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Google.Apis.Auth.OAuth2.Responses;
+using Google.Apis.Util.Store;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -53,7 +56,7 @@ public sealed class PluginHost : IDisposable
             var context = new PluginContext { Spec = name, AssemblyDir = Path.GetDirectoryName(file), ContentDir = Path.Combine(dataDir, name) };
             Directory.CreateDirectory(context.ContentDir);
             Contexts[name] = context;
-            foreach (Type type in assembly.GetTypes())
+            foreach (Type type in LoadableTypes(assembly))
             {
                 if (type.GetCustomAttribute<PluginAttribute>() != null)
                     pluginTypes.Add((type, context));
@@ -83,7 +86,19 @@ public sealed class PluginHost : IDisposable
         Timeline timeline = Registry.Create(typeName, typeName);
         foreach (JsonProperty property in json.RootElement.GetProperty("Properties").EnumerateObject())
             timeline.Properties[property.Name] = property.Value.Clone();
+        ApplySignIn(timeline, json.RootElement);
         return timeline;
+    }
+
+    /// <summary>
+    /// The sign-in stand-in: a timeline file may carry the session that signing in would have
+    /// made, and it is put where the plug-in reads it.
+    /// </summary>
+    private void ApplySignIn(Timeline timeline, JsonElement file)
+    {
+        if (timeline is GoogleCalendarTimeline google && file.TryGetProperty("GoogleAccessToken", out JsonElement token))
+            new FileDataStore(Contexts[timeline.TimelineType.Spec].ContentDir, true).StoreAsync(google.TimelineKey,
+                new TokenResponse { AccessToken = token.GetString(), ExpiresInSeconds = 3600, IssuedUtc = DateTime.UtcNow }).Wait();
     }
 
     public void Dispose()
@@ -91,6 +106,19 @@ public sealed class PluginHost : IDisposable
         foreach (IDisposable plugin in plugins.OfType<IDisposable>())
             plugin.Dispose();
         Services?.Dispose();
+    }
+
+    /// <summary>Types whose load fails, such as WPF views where WPF is absent, are left out.</summary>
+    private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+    {
+        try
+        {
+            return assembly.GetTypes();
+        }
+        catch (ReflectionTypeLoadException exception)
+        {
+            return exception.Types.Where(type => type != null);
+        }
     }
 
     private void Start(Type type, Action start)

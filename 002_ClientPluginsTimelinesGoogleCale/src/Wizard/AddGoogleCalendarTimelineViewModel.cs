@@ -3,12 +3,12 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
@@ -257,8 +257,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 if (mCredentials == null)
                     return false;
 
-                timeline = (GoogleCalendarTimeline)this.mTimelineFactory.Create("GoogleCalendar", "GoogleCalendarView");
-                timeline.SourceTypeName = "GoogleCalendar";
+                timeline = (GoogleCalendarTimeline)this.mTimelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, GoogleCalendarPlugin.TimelineTypeName);
+                timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
                 timeline.TimelineKey = mTimelineKey;
                 timeline.SourceAddress = string.Empty;
             }
