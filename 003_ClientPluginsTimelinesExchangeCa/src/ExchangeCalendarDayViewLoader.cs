@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Finkit.ManicTime.Client.Grammar2;
-using Finkit.ManicTime.Client.Grammar2.Client;
-using Finkit.ManicTime.Client.Grammar2.Visualization;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;

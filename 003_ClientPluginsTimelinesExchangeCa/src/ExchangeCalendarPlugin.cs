@@ -1,16 +1,16 @@
 #nullable disable
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
-using Oblatix.ManicTime.Client.ActivityTimelines;
-using Oblatix.ManicTime.Client.Plugins;
-using Oblatix.ManicTime.Client.Views.DayView;
-using Oblatix.ManicTime.Client.Views.TimelineEditor;
-using Oblatix.ManicTime.Client.Views.WizardWindow;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Plugins;
-using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Client.Views.TimelineEditor;
+using Finkit.ManicTime.Client.Views.WizardWindow;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using System;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
@@ -44,7 +44,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // miss.
             timelineTypeRegistry.RegisterTimelineFactory<ExchangeCalendarTimeline>(
                 ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
-                () => new ExchangeCalendarTimeline(timelineType, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, AddExchangeCalendarSourceTimelineViewModel.ExchangeCalendarServiceName, o => o.TimelineType.GetDefaultDisplayName()));
+                () => new ExchangeCalendarTimeline(timelineType, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, WebClientConstants.ExchangeCalendarServiceName, o => o.TimelineType.GetDefaultDisplayName()));
 
             timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => new SingleGroupActivity());
 

@@ -1,6 +1,6 @@
 using System.Runtime.CompilerServices;
-using Oblatix.ManicTime.Client.Timelines.Messaging;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
 
@@ -71,6 +71,24 @@ public class Office365CalendarService
         }
     }
 
+    /// <summary>
+    /// Set by GetActivities: the mailbox time zone.
+    /// </summary>
+    public CalendarIntegrationSettings CalendarIntegrationSettings { get; private set; }
+
+    /// <summary>
+    /// The items of the calendars that GetSelectedCalendarsWithItems picks without a timeline, a
+    /// calendar with its items as each event; the mailbox time zone goes into
+    /// CalendarIntegrationSettings for the activities made from them. Signs in with the shared
+    /// credentials.
+    /// </summary>
+    public IEnumerable<CalendarWithItems> GetActivities(DateTime from, DateTime to, Office365Credentials credentials)
+    {
+        Office365TimeZone timeZone = GetTimezoneSetting().Result;
+        CalendarIntegrationSettings = new CalendarIntegrationSettings(TimeZoneInfo.FindSystemTimeZoneById(timeZone.TimeZone));
+        return GetSelectedCalendarsWithItems(from, to).ToArrayAsync().Result;
+    }
+
     public async Task<Office365CalendarData[]> GetCalendars(ExchangeCalendarTimeline timeline = null)
     {
         await RefreshCredentialsOnDemand(timeline).ConfigureAwait(false);
@@ -90,7 +108,7 @@ public class Office365CalendarService
                 Id = x.Id,
                 Name = x.Name,
                 IsChecked = true,
-                CalendarColor = Oblatix.ManicTime.Client.Main.Logic.ClientColorHelper.FromArgb(x.Color.IsNullOrEmpty() ? ManicTime.Office365Calendar.Office365DefaultCalendarColor.Get() : ColorHelper.ToArgb(x.Color))
+                CalendarColor = Finkit.ManicTime.Client.Main.Logic.ClientColorHelper.FromArgb(x.Color.IsNullOrEmpty() ? ManicTime.Office365Calendar.Office365DefaultCalendarColor.Get() : ColorHelper.ToArgb(x.Color))
             })
             .ToArray();
     }
@@ -124,7 +142,7 @@ public class Office365CalendarService
             {
                 // This is non-interactive.
                 await _authentication
-                    .RefreshTokenSilentlyAsync(force: false, cancellationToken)
+                    .RefreshTokenSilentlyAsync(shouldAuthenticate: false, cancellationToken)
                     .ConfigureAwait(false);
             }
 

@@ -5,6 +5,12 @@ using Microsoft.Identity.Client;
 namespace ClientPlugins.Timelines.ExchangeCalendar;
 
 public class Office365Credentials {
+	/// <summary>
+	/// The timeline property keys of the legacy sign-in's user name and encrypted password.
+	/// </summary>
+	public const string UserName = nameof(UserName);
+	public const string Password = nameof(Password);
+
 	internal DateTimeOffset ValidUntilUtc { get; private set; }
 	internal string AccessToken { get; private set; }
 	internal string Email { get; private set; }

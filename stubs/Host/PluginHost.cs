@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Text.Json;
+using ClientPlugins.Timelines.ExchangeCalendar;
 using ClientPlugins.Timelines.GoogleCalendar;
 using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Client.Plugins;
@@ -77,7 +78,8 @@ public sealed class PluginHost : IDisposable
     public List<(string Name, Exception Error)> Failures { get; } = new List<(string, Exception)>();
 
     /// <summary>
-    /// A timeline as the host keeps it: its type name and properties, from a JSON file.
+    /// A timeline as the host keeps it: its type name and properties, from a JSON file. Text
+    /// values are kept as strings, the others as JSON until the timeline reads them.
     /// </summary>
     public Timeline LoadTimeline(string file)
     {
@@ -85,7 +87,7 @@ public sealed class PluginHost : IDisposable
         string typeName = json.RootElement.GetProperty("TypeName").GetString();
         Timeline timeline = Registry.Create(typeName, typeName);
         foreach (JsonProperty property in json.RootElement.GetProperty("Properties").EnumerateObject())
-            timeline.Properties[property.Name] = property.Value.Clone();
+            timeline.Properties[property.Name] = property.Value.ValueKind == JsonValueKind.String ? property.Value.GetString() : property.Value.Clone();
         ApplySignIn(timeline, json.RootElement);
         return timeline;
     }
@@ -99,6 +101,8 @@ public sealed class PluginHost : IDisposable
         if (timeline is GoogleCalendarTimeline google && file.TryGetProperty("GoogleAccessToken", out JsonElement token))
             new FileDataStore(Contexts[timeline.TimelineType.Spec].ContentDir, true).StoreAsync(google.TimelineKey,
                 new TokenResponse { AccessToken = token.GetString(), ExpiresInSeconds = 3600, IssuedUtc = DateTime.UtcNow }).Wait();
+        if (timeline is ExchangeCalendarTimeline exchange && exchange.AccessToken != null)
+            Services.GetRequiredService<Office365Credentials>().SetGlobalCredentialsFromTimelineOptions(exchange);
     }
 
     public void Dispose()

@@ -7,18 +7,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Finkit.ManicTime.Client.Main.Views;
-using Finkit.ManicTime.Client.Plugins.Shared;
-using Finkit.ManicTime.Client.Settings;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Core;
 using Finkit.ManicTime.Common.Localization;
-using Finkit.ManicTime.Common.Providers;
-using Finkit.ManicTime.Common.Sources;
-using Finkit.ManicTime.Jobs;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
-using Finkit.ManicTime.Shared.UI;
 using ManicTime.Office365Calendar;
 #pragma warning disable CS1998
 

@@ -1,0 +1,93 @@
+using ClientPlugins.Timelines.ExchangeCalendar;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Host;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Plugins.Tests;
+
+public class ExchangeCalendarTests
+{
+    private const string Session = """ "AccessToken": "example-token", "ValidUntilUtc": "2099-01-01T00:00:00Z", "SerializedTokenCache": [] """;
+    private static readonly DateTime Day = new DateTime(2026, 12, 14);
+
+    [Fact]
+    public void DayViewGivesTheDefaultCalendarsItemsThatOverlapTheDay()
+    {
+        using PluginHost host = TestData.NewHostWithServer();
+        Timeline timeline = host.LoadTimeline(Timeline(Session));
+        var loaded = new TaskCompletionSource<(Dictionary<Timeline, DayViewLoadResult> Results, Exception Error)>();
+
+        host.Registry.DayViewLoaders["ManicTime/ExchangeCalendar"].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null },
+            Day, Day.AddDays(1), (results, error) => loaded.TrySetResult((results, error)));
+
+        Assert.True(loaded.Task.Wait(TimeSpan.FromSeconds(30)));
+        Assert.Null(loaded.Task.Result.Error);
+        Assert.Equal(
+            [
+                "2026-12-13 23:30|2026-12-14 00:30|Calendar|Night deploy",
+                "2026-12-14 00:00|2026-12-15 00:00|Calendar|Company day",
+                "2026-12-14 09:00|2026-12-14 09:15|Calendar|Standup"
+            ],
+            loaded.Task.Result.Results[timeline].Activities.Select(GoogleCalendarTests.Describe));
+    }
+
+    [Fact]
+    public void ImporterGivesTheSelectedCalendarsItemsWithLocationCategoriesAndAllDayItemsOnTheirOwnDay()
+    {
+        using PluginHost host = TestData.NewHostWithServer();
+        string timeline = Timeline(Session + """, "SelectedCalendars": [ "calendar", "birthdays" ] """);
+
+        Assert.Equal(
+            [
+                "2026-12-14 00:00|2026-12-14 00:30|Calendar|Night deploy",
+                "2026-12-14 00:00|2026-12-15 00:00|Birthdays|Ann's birthday",
+                "2026-12-14 00:00|2026-12-15 00:00|Calendar|Company day",
+                "2026-12-14 09:00|2026-12-14 09:15|Calendar|Standup (Room 2) [Team, Daily]"
+            ],
+            Import(host, timeline, Day).Select(GoogleCalendarTests.Describe).Order());
+        Assert.Equal(["Review (Room 5)"], Import(host, timeline, Day.AddDays(1)).Select(a => a.DisplayName));
+    }
+
+    [Fact]
+    public void ImporterPutsTheDefaultCalendarInTheDefaultGroupWhenNoneIsSelected()
+    {
+        using PluginHost host = TestData.NewHostWithServer();
+
+        Assert.All(Import(host, Timeline(Session), Day), activity => Assert.Equal("(My calendar)", activity.Group.DisplayName));
+    }
+
+    [Fact]
+    public void ImporterReadsTheCalendarThroughExchangeWebServicesWithUserNameAndPassword()
+    {
+        using PluginHost host = TestData.NewHostWithServer();
+        string timeline = Timeline(""" "UserName": "ann@example.com", "Password": "encrypted" """);
+
+        Assert.Equal(
+            [
+                "2026-12-14 00:00|2026-12-15 00:00|My calendar|Holiday",
+                "2026-12-14 10:00|2026-12-14 11:00|My calendar|Budget (Room 1) [Finance/Q4]"
+            ],
+            Import(host, timeline, Day).Select(GoogleCalendarTests.Describe).Order());
+    }
+
+    [Fact]
+    public void ImporterThrowsWithNeitherSessionNorCredentials()
+    {
+        using PluginHost host = TestData.NewHostWithServer();
+
+        Assert.Throws<Exception>(() => Import(host, Timeline(""), Day));
+    }
+
+    private static Activity[] Import(PluginHost host, string timelineFile, DateTime day)
+    {
+        var timeline = (ExchangeCalendarTimeline)host.LoadTimeline(timelineFile);
+        return ExchangeCalendarImporter.GetEvents(timeline, () => new Group(), () => new Activity(), day, day.AddDays(1),
+            host.Services.GetRequiredService<Office365CalendarService>(), encrypted => "example-password", TimeSpan.Zero);
+    }
+
+    private static string Timeline(string properties) =>
+        TestData.WriteTimeline($$"""{ "TypeName": "ManicTime/ExchangeCalendar", "Properties": { {{properties}} } }""");
+}
