@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -223,7 +222,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// </summary>
         private static void GetCalendarFolders(List<OutlookCalendarFolder> calendars, string folderName, object rootFolders, int iteration)
         {
-            var folder = rootFolders.GetType().InvokeMember("GetEnumerator", BindingFlags.InvokeMethod, null, rootFolders, null);
+            var folder = rootFolders.GetType().InvokeMember("GetFirst", BindingFlags.InvokeMethod, null, rootFolders, null);
 
             while (folder != null)
             {

@@ -1,7 +1,7 @@
-using Finkit.ManicTime.Client.Data;
 using Finkit.ManicTime.Shared.Plugins;
 using Microsoft.Extensions.DependencyInjection;
 using ClientPlugins.Timelines.OutlookCalendar;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
@@ -13,6 +13,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 			// timeline for the container's lifetime.
 			services.AddSingleton<OutlookCalendarDayViewLoader>();
 			services.AddSingleton<OutlookCalendarActivityFetcher>();
+			// Each add-timeline dialog gets its own page.
+			services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
 		}
 	}
 }

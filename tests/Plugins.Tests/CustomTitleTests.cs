@@ -122,7 +122,7 @@ public class CustomTitleTests
     [InlineData(new[] { "notepad", "x" }, 4, null)]
     [InlineData(new[] { "notepad", "x", "", "", "  " }, 4, null)]
     [InlineData(new[] { "notepad", "x", "", "", " (.*) " }, 4, "(.*)")]
-    public void TrimmedPartIsNullForAnAbsentOrBlankColumn(string[] columns, int index, string expected)
+    public void TrimmedPartIsNullForAnAbsentOrBlankColumn(string[] columns, int index, string? expected)
     {
         Assert.Equal(expected, CustomTitleRetreiver.GetTrimmedPart(columns, index));
     }

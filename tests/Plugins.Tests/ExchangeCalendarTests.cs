@@ -14,24 +14,24 @@ public class ExchangeCalendarTests
     private static readonly DateTime Day = new DateTime(2026, 12, 14);
 
     [Fact]
-    public void DayViewGivesTheDefaultCalendarsItemsThatOverlapTheDay()
+    public async Task DayViewGivesTheDefaultCalendarsItemsThatOverlapTheDay()
     {
         using PluginHost host = TestData.NewHostWithServer();
         Timeline timeline = host.LoadTimeline(Timeline(Session));
-        var loaded = new TaskCompletionSource<(Dictionary<Timeline, DayViewLoadResult> Results, Exception Error)>();
+        var loaded = new TaskCompletionSource<(Dictionary<Timeline, DayViewLoadResult>, Exception)>();
 
         host.Registry.DayViewLoaders["ManicTime/ExchangeCalendar"].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null },
             Day, Day.AddDays(1), (results, error) => loaded.TrySetResult((results, error)));
 
-        Assert.True(loaded.Task.Wait(TimeSpan.FromSeconds(30)));
-        Assert.Null(loaded.Task.Result.Error);
+        var (results, error) = await loaded.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Null(error);
         Assert.Equal(
             [
                 "2026-12-13 23:30|2026-12-14 00:30|Calendar|Night deploy",
                 "2026-12-14 00:00|2026-12-15 00:00|Calendar|Company day",
                 "2026-12-14 09:00|2026-12-14 09:15|Calendar|Standup"
             ],
-            loaded.Task.Result.Results[timeline].Activities.Select(GoogleCalendarTests.Describe));
+            results[timeline].Activities.Select(GoogleCalendarTests.Describe));
     }
 
     [Fact]

@@ -1,5 +1,4 @@
 using Finkit.ManicTime.Client.Main.Views;
-using Finkit.ManicTime.Client.Main.Events;
 using System.Windows;
 using System.Windows.Media.Animation;
 
