@@ -77,10 +77,9 @@ public class Office365CalendarService
     public CalendarIntegrationSettings CalendarIntegrationSettings { get; private set; }
 
     /// <summary>
-    /// The items of the calendars that GetSelectedCalendarsWithItems picks without a timeline, a
-    /// calendar with its items as each event; the mailbox time zone goes into
-    /// CalendarIntegrationSettings for the activities made from them. Signs in with the shared
-    /// credentials.
+    /// The calendars that GetSelectedCalendarsWithItems picks without a timeline, each an event
+    /// holding its items; the mailbox time zone goes into CalendarIntegrationSettings for the
+    /// activities made from them. The requests use the shared credentials, the ones passed in.
     /// </summary>
     public IEnumerable<CalendarWithItems> GetActivities(DateTime from, DateTime to, Office365Credentials credentials)
     {
