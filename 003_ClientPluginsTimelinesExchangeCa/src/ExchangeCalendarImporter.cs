@@ -176,7 +176,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             group.DisplayName = name;
             group.DisplayKey = group.DisplayName;
             // A calendar with no colour falls back to the same blue as the default group.
-            group.Color = color != null ? ColorHelper.ToRgb(color) : ColorHelper.RgbValuesToColor(164, 177, 219);
+            group.Color = !string.IsNullOrEmpty(color) ? ColorHelper.ToRgb(color) : ColorHelper.RgbValuesToColor(164, 177, 219);
             group.SourceId = name;
 
             return group;

@@ -39,6 +39,7 @@ public class ExchangeCalendarTests
     {
         using PluginHost host = TestData.NewHostWithServer();
         string timeline = Timeline(Session + """, "SelectedCalendars": [ "calendar", "birthdays" ] """);
+        Activity[] activities = Import(host, timeline, Day);
 
         Assert.Equal(
             [
@@ -47,7 +48,9 @@ public class ExchangeCalendarTests
                 "2026-12-14 00:00|2026-12-15 00:00|Calendar|Company day",
                 "2026-12-14 09:00|2026-12-14 09:15|Calendar|Standup (Room 2) [Team, Daily]"
             ],
-            Import(host, timeline, Day).Select(GoogleCalendarTests.Describe).Order());
+            activities.Select(GoogleCalendarTests.Describe).Order());
+        // Birthdays has an empty colour, as Graph sends it for a calendar whose colour was never set.
+        Assert.Equal(0xA4B1DB, activities.Single(a => a.Group.DisplayName == "Birthdays").Group.Color);
         Assert.Equal(["Review (Room 5)"], Import(host, timeline, Day.AddDays(1)).Select(a => a.DisplayName));
     }
 
