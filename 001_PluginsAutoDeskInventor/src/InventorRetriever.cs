@@ -32,11 +32,12 @@ public class InventorRetriever : DocumentRetreiverBase
 	private DocumentInfo? GetDocumentInfoFromProcess()
 	{
 		dynamic inventor = null;
+		dynamic activeDoc = null;
 		try
 		{
 			inventor = Finkit.ManicTime.Common.Win32.COM.MarshalEx.GetActiveObject("Inventor.Application");
 
-			dynamic activeDoc = Finkit.ManicTime.Common.Win32.COM.ReflectionDynamicWrapperExtension.AsDynamic(inventor).ActiveDocument;
+			activeDoc = Finkit.ManicTime.Common.Win32.COM.ReflectionDynamicWrapperExtension.AsDynamic(inventor).ActiveDocument;
 			dynamic fullFileName = Finkit.ManicTime.Common.Win32.COM.ReflectionDynamicWrapperExtension.AsDynamic(activeDoc).FullFileName;
 
 			// Covers a document that has no file name, such as one not yet saved; no entry is
@@ -56,8 +57,10 @@ public class InventorRetriever : DocumentRetreiverBase
 		}
 		finally
 		{
-			// Releases the application object even when reading the document throws, so the
-			// reference is not held until finalization.
+			// Releases the document and application objects even when reading the document throws,
+			// so the references are not held until finalization.
+			if (activeDoc != null)
+				Marshal.ReleaseComObject(activeDoc);
 			if (inventor != null)
 				Marshal.ReleaseComObject(inventor);
 		}

@@ -82,7 +82,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 await SetCalendarColorsAsync(timelineKey);
             }
 
-            CalendarService calendarService = await InitializeApiClientAsync(timelineKey).ConfigureAwait(false);
+            using CalendarService calendarService = await InitializeApiClientAsync(timelineKey).ConfigureAwait(false);
 
             var results = await GoogleApiService.GetCalendarEventsAsync(calendarService, from, to, calendarIds, CalendarColors).ConfigureAwait(false);
 
@@ -91,7 +91,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
         {
-            CalendarService calendarService = await InitializeApiClientAsync(timelineKey).ConfigureAwait(false);
+            using CalendarService calendarService = await InitializeApiClientAsync(timelineKey).ConfigureAwait(false);
             var result = await GoogleApiService.GetCalendarListAsync(calendarService);
             
             // Every calendar starts unchecked, so the user must choose which calendars to show.
@@ -100,7 +100,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         private async Task SetCalendarColorsAsync(string timelineKey)
         {
-            CalendarService calendarService = await InitializeApiClientAsync(timelineKey).ConfigureAwait(false);
+            using CalendarService calendarService = await InitializeApiClientAsync(timelineKey).ConfigureAwait(false);
             var colors = await GoogleApiService.GetColorsAsync(calendarService);
 
             CalendarColors = colors;

@@ -86,11 +86,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                                 // still processed, as activities are not sorted across events.
                                 if (activity.StartTime > toLocalTime)
                                     break;
-                                // Checked on every 16th kept activity; this break also ends only
-                                // the current entry's loop, so other entries keep loading after a
-                                // cancel request.
+                                // Checked on every 16th kept activity; a cancel request stops the
+                                // whole load, which then reports the cancellation.
                                 if ((++eventsCount % 16) == 0 && ipe?.IsCancellationPending() == true)
-                                    break;
+                                    throw new OperationCanceledException();
                                 activity.Expand();
                                 list.Add(activity);
                             }

@@ -211,6 +211,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     continue;
                 }
 
+                // A timed item from the padded day before or after the range lies outside it.
+                if (!item.IsAllDayEvent && (item.End.ToClockLocalTime() <= from || item.Start.ToClockLocalTime() >= to))
+                {
+                    continue;
+                }
+
                 var activity = getNewActivity();
 
                 activity.SourceId = item.ItemId.Id;
@@ -230,8 +236,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 }
                 else
                 {
-                    // Clamp to the range. An item that lies wholly outside the padded window's
-                    // range is not filtered here, so its start can come out later than its end.
+                    // Clamp to the range.
                     activity.StartTime = from > item.Start.ToClockLocalTime() ? from : item.Start.ToClockLocalTime();
                     activity.EndTime = to < item.End.ToClockLocalTime() ? to : item.End.ToClockLocalTime();
                 }

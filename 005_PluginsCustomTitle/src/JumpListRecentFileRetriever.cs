@@ -69,13 +69,13 @@ public class JumpListRecentFileRetriever
     }
 
     /// <summary>
-    /// Searches the remembered destination first; if it has no match, falls back to refreshing and
-    /// searching every destination.
+    /// Searches the remembered destination first, as reloaded by the refresh; if it has no match,
+    /// falls back to refreshing and searching every destination.
     /// </summary>
     private (string? AppId, string? FilePath, DateTimeOffset? LastModified) FindRecentFile(AutomaticDestinationWithTimestamp destination, string searchText)
     {
         RefreshDestinations(destination);
-        var result = FindInDestinations(searchText, destination);
+        var result = FindInDestinations(searchText, _automaticDestinations.GetValueOrDefault(destination.AutomaticDestination.AppId.AppId) ?? destination);
         if (!result.IsNull())
             return result;
         return FindRecentFile(searchText);

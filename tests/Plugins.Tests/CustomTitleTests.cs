@@ -38,6 +38,9 @@ public class JumpListLookupTests
 
         Assert.Equal("/b/report.docx", retriever.GetRecentFilePathDocument("report", 7).FilePath);
         Assert.Equal("/c/report.docx", retriever.GetRecentFilePathDocument("report", 8).FilePath);
+
+        File.SetLastWriteTime(WriteList("b", ("/b/new/report.docx", 0)), DateTime.Now.AddMinutes(1));
+        Assert.Equal("/b/new/report.docx", retriever.GetRecentFilePathDocument("report", 7).FilePath);
     }
 
     [Fact]

@@ -1,7 +1,10 @@
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Host;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Plugins.Tests;
 
@@ -43,6 +46,21 @@ public class GoogleCalendarTests
         var activities = host.Registry.ActivityFetchers[TimelineType].Enumerate(timeline, day, day + 1, null, default);
 
         Assert.Equal(["Planning", "Dentist (Main St)", "Standup (Room 2)", "Night build review"], activities.Select(a => a.DisplayName));
+    }
+
+    [Fact]
+    public async Task EditWizardShowsTheErrorWhenTheCalendarListFailsToLoad()
+    {
+        using PluginHost host = TestData.NewHostWithServer();
+        var page = host.Services.GetRequiredService<AddGoogleCalendarTimelineViewModel>();
+        page.State = new TimelineEditorWizardState { EditedTimeline = host.LoadTimeline(Timeline("refused-token")) };
+        var shown = new TaskCompletionSource<Exception>();
+        page.PropertyChanged += (sender, args) => { if (args.PropertyName == "Error") shown.TrySetResult(page.Error); };
+
+        page.OnViewLoaded(false);
+
+        Assert.Contains("Unauthorized", (await shown.Task.WaitAsync(TimeSpan.FromSeconds(30))).Message);
+        Assert.False(page.ConnectionSuccessful);
     }
 
     private static (Dictionary<Timeline, DayViewLoadResult> Results, Exception Error) LoadDay(string token)

@@ -156,7 +156,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             if (!first)
             {
                 Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["Timelines_GoogleCalendar"] : State.EditedTimeline.DisplayName;
-                await LoadCalendarList();
+                try
+                {
+                    await LoadCalendarList();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
 
             // Sign-in is only offered when adding; an edited timeline keeps its existing key and
@@ -166,6 +173,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         private async void G_ClickAuthorize()
         {
+            // A new attempt starts with no error, so a success after a failure shows as one.
+            Error = null;
+            ConnectionStatusVisible = false;
             try
             {
                 IsRefreshing = true;
@@ -193,9 +203,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
             try
             {
-                // Runs even when sign-in failed or was cancelled; any error it raises replaces the
-                // sign-in error.
-                await LoadCalendarList();
+                // Runs only once sign-in gave credentials, so a failed or cancelled sign-in does
+                // not start another one.
+                if (mCredentials != null)
+                    await LoadCalendarList();
             }
             catch (Exception ex)
             {
@@ -270,9 +281,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             timeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["Timelines_GoogleCalendar"];
             // Fixed refresh interval of 20 minutes, overwriting any value an edited timeline had.
             timeline.UpdateInterval = TimeSpan.FromMinutes(20);
-            // Throws if no calendar list was ever loaded, since CalendarList stays null until
-            // LoadCalendarList succeeds.
-            var checkedCalendars = this.CalendarList.Where(x => x.IsChecked).ToArray();
+            // CalendarList stays null until LoadCalendarList succeeds; with no list nothing is
+            // checked.
+            var checkedCalendars = this.CalendarList?.Where(x => x.IsChecked).ToArray() ?? new GoogleCalendarListItem[0];
             if (!checkedCalendars.Any())
             {
                 // The message is a translation key, not display text.

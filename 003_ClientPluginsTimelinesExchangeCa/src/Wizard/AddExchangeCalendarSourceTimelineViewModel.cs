@@ -229,10 +229,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     }
 
                     this.defaultLoggedIn = true;
-                    this.TestConnection();
-                    // Turned off after starting the test. An edit connects automatically, and the
+                    // Turned off before starting the test. An edit connects automatically, and the
                     // command comes back only when the connection fails.
                     this.TestConnectionCommand.CanExecute = false;
+                    this.TestConnection();
                 }
             }
         }
@@ -246,15 +246,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             this.Error = null;
             this.ConnectionStatusVisible = false;
             this.NoCalendarsSelectedMessageVisible = false;
+            var source = new CancellationTokenSource();
             try
             {
                 this.IsRefreshing = true;
                 // The source is stored in a field so OnCancel can cancel the sign-in while it is
-                // still running. The finally block clears the field, so a later cancel only closes
-                // the wizard while a connection is in progress.
-                this.cancellationTokenSource = new CancellationTokenSource();
+                // still running. The finally block clears the field unless a later test replaced it,
+                // so a later cancel only closes the wizard while a connection is in progress.
+                this.cancellationTokenSource = source;
                 var task = 
-                    this.office365ActiveAuthentication.RefreshTokenSilentlyAsync(!this.defaultLoggedIn, cancellationToken: this.cancellationTokenSource.Token);
+                    this.office365ActiveAuthentication.RefreshTokenSilentlyAsync(!this.defaultLoggedIn, cancellationToken: source.Token);
                 // Set only once the task exists, so the cancel button is shown only while a token
                 // source is available to cancel.
                 this.ShowCancelButton = true;
@@ -278,9 +279,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             }
             finally
             {
-                this.ShowCancelButton = false;
-                this.IsRefreshing = false;
-                this.cancellationTokenSource = null;
+                if (this.cancellationTokenSource == source)
+                {
+                    this.ShowCancelButton = false;
+                    this.IsRefreshing = false;
+                    this.cancellationTokenSource = null;
+                }
             }
         }
 
@@ -426,10 +430,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         {
             // Cancelling only has an effect while a connection test is running. The wizard is
             // closed right after the token source is disposed.
-            if (this.cancellationTokenSource != null)
+            // Read once, as the test's finally block may clear the field from another thread.
+            var source = this.cancellationTokenSource;
+            if (source != null)
             {
-                this.cancellationTokenSource.Cancel();
-                this.cancellationTokenSource.Dispose();
+                source.Cancel();
+                source.Dispose();
                 base.OnCloseRequested(MessageButtons.Cancel);
             }
         }
