@@ -104,7 +104,7 @@ namespace Plugins.CustomTitle
                             // When a replacement is set, a title the pattern does not match fails
                             // the rule. Without a replacement, a non-match leaves the group name
                             // empty and the rule falls through below.
-                            if (!TryGetValueByStringIndex(application.WindowTitle, rule.GroupPattern, rule.GroupReplacement, out value))
+                            if (!TryGetValueByReplacement(application.WindowTitle, rule.GroupPattern, rule.GroupReplacement, out value))
                                 continue;
 
                             documentGroupName = value;
@@ -131,7 +131,7 @@ namespace Plugins.CustomTitle
                             if (rule.NameReplacement != null)
                             {
                                 string value;
-                                if (!TryGetValueByStringIndex(application.WindowTitle, rule.NamePattern, rule.NameReplacement, out value))
+                                if (!TryGetValueByReplacement(application.WindowTitle, rule.NamePattern, rule.NameReplacement, out value))
                                     continue;
 
                                 documentName = value;
@@ -212,16 +212,15 @@ namespace Plugins.CustomTitle
         /// unmatched text stays in the result. Pattern "x(\d)" with replacement "$1" turns "ax5b"
         /// into "a5b" and returns true.
         /// </summary>
-        bool TryGetValueByStringIndex(string matchedString, string regExp, string resultRegExp, out string result)
+        bool TryGetValueByReplacement(string matchedString, string regExp, string resultRegExp, out string result)
         {
             var replaceCount = 0;
-            string replacedTitle =Regex.Replace(matchedString, regExp, m =>
+            result = Regex.Replace(matchedString, regExp, m =>
             {
                 replaceCount++;
                 return m.Result(resultRegExp);
             });
 
-            result = replacedTitle;
             return replaceCount > 0;
         }
 

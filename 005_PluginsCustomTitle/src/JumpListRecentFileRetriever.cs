@@ -23,9 +23,9 @@ public class JumpListRecentFileRetriever
     private const string ExtensionPrefix = ".";
     private const char ExtensionSeparator = '.';
 
-    private readonly TimeSpan _oldestCir = TimeSpan.FromDays(7);
+    private readonly TimeSpan _maxListAge = TimeSpan.FromDays(7);
     private readonly TimeSpan _cacheFlush = TimeSpan.FromHours(7);
-    private readonly string[] _handRestoring = ["TeraCopy", "AnyDesk"];
+    private readonly string[] _excludedAppIds = ["TeraCopy", "AnyDesk"];
 
     private readonly Dictionary<string, AutomaticDestinationWithTimestamp> _automaticDestinations = new Dictionary<string, AutomaticDestinationWithTimestamp>();
     private readonly LruCache<int, string> _applicationIdCache = new LruCache<int, string>(maxItems: 5, absoluteExpirationRelativeToNow: TimeSpan.FromHours(1));
@@ -211,15 +211,15 @@ public class JumpListRecentFileRetriever
     {
         // Measured from the start of today, so with a seven-day window anything written before
         // midnight seven days ago is expired.
-        return destination.Timestamp < Clock.System.DateTimeToday().Subtract(_oldestCir);
+        return destination.Timestamp < Clock.System.DateTimeToday().Subtract(_maxListAge);
     }
 
     private bool IsRecent(FileEntry file)
     {
-        // Lists belonging to the names in _handRestoring are never returned from a folder scan,
+        // Lists belonging to the names in _excludedAppIds are never returned from a folder scan,
         // however recent.
-        if (file.LastWriteTime > Clock.System.DateTimeToday().Subtract(_oldestCir))
-            return !_handRestoring.Contains(file.AppId);
+        if (file.LastWriteTime > Clock.System.DateTimeToday().Subtract(_maxListAge))
+            return !_excludedAppIds.Contains(file.AppId);
         return false;
     }
 

@@ -25,11 +25,11 @@ public class RecentFileCache
         }
     }
 
-    private CachedDocument? cachedStuff;
+    private CachedDocument? cachedDocument;
 
     public void Cache(ApplicationInfo applicationInfo, DocumentInfo documentInfo)
     {
-        cachedStuff = new CachedDocument(applicationInfo, documentInfo, DocumentCacheOption.DoNotExpire);
+        cachedDocument = new CachedDocument(applicationInfo, documentInfo, DocumentCacheOption.DoNotExpire);
     }
 
     /// <summary>
@@ -38,13 +38,13 @@ public class RecentFileCache
     /// </summary>
     public DocumentInfo? GetOrClearFromCache(ApplicationInfo applicationInfo)
     {
-        if (cachedStuff == null)
+        if (cachedDocument == null)
             return null;
 
-        if (cachedStuff.IsStillValidFor(applicationInfo))
-            return cachedStuff.Document;
+        if (cachedDocument.IsStillValidFor(applicationInfo))
+            return cachedDocument.Document;
 
-        cachedStuff = null;
+        cachedDocument = null;
         _retryCount = 0;
         return null;
     }
@@ -58,7 +58,7 @@ public class RecentFileCache
     {
         if (incrementCounter)
         {
-            cachedStuff = null;
+            cachedDocument = null;
             _retryCount++;
         }
         return _retryCount > 7;
