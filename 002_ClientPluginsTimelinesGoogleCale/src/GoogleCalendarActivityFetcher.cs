@@ -38,7 +38,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
 				// The timeline must be a GoogleCalendarTimeline or the cast throws. Each day is
 				// one fetch whose bounds are shifted by the day-start setting.
-				var activities = _googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), ((GoogleCalendarTimeline)timeline).CalendarsToShow, i.AsStartDateTime((TimeSpan)dayStartShift), i.AsEndDateTime((TimeSpan)dayStartShift));
+				var activities = _googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), ((GoogleCalendarTimeline)timeline).CalendarsToShow, i.AsStartDateTime(dayStartShift), i.AsEndDateTime(dayStartShift));
 				foreach (var activity in activities.OrderByDescending(a => a.EndTime))
 				{
 					yield return activity;

@@ -57,21 +57,17 @@ public class GoogleCalendarImporter
                                     return false;
                                 }
 
-                                var endTime = a.EndTime;
-                                var startTime = a.StartTime;
                                 // Keeps events overlapping the range: ends after the shifted start
                                 // and starts before the shifted end. An event ending exactly at
                                 // the range start is excluded.
-                                if (DateTimeHelper.FromUnshiftedDateTime(endTime.DateTime) <=
+                                if (DateTimeHelper.FromUnshiftedDateTime(a.EndTime.DateTime) <=
                                     from.AsStartDate(dayStartShift))
                                 {
                                     return false;
                                 }
 
                                 return DateTimeHelper.FromUnshiftedDateTime(
-                                    startTime.DateTime) >= to.AsStartDate(dayStartShift)
-                                    ? false
-                                    : true;
+                                    a.StartTime.DateTime) < to.AsStartDate(dayStartShift);
                             })
                 .Select(a =>
                 {

@@ -61,15 +61,13 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         /// </summary>
         private async Task<CalendarService> InitializeApiClientAsync(string timelineKey)
         {
-            UserCredential credendials = await GetCredentialsAsync(timelineKey, CancellationToken.None).ConfigureAwait(false);
+            UserCredential credentials = await GetCredentialsAsync(timelineKey, CancellationToken.None).ConfigureAwait(false);
             
-            var calendarService = new CalendarService(new BaseClientService.Initializer()
+            return new CalendarService(new BaseClientService.Initializer()
             {
-                HttpClientInitializer = credendials,
+                HttpClientInitializer = credentials,
                 ApplicationName = "ManicTimeClient",
             });
-
-            return calendarService;
         }
 
         public async Task<CalendarEventGroup[]> GetCalendarEvents(string timelineKey, DateTime from, DateTime to, string[] calendarIds)
@@ -84,9 +82,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
             using CalendarService calendarService = await InitializeApiClientAsync(timelineKey).ConfigureAwait(false);
 
-            var results = await GoogleApiService.GetCalendarEventsAsync(calendarService, from, to, calendarIds, CalendarColors).ConfigureAwait(false);
-
-            return results;
+            return await GoogleApiService.GetCalendarEventsAsync(calendarService, from, to, calendarIds, CalendarColors).ConfigureAwait(false);
         }
 
         public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
@@ -101,9 +97,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         private async Task SetCalendarColorsAsync(string timelineKey)
         {
             using CalendarService calendarService = await InitializeApiClientAsync(timelineKey).ConfigureAwait(false);
-            var colors = await GoogleApiService.GetColorsAsync(calendarService);
-
-            CalendarColors = colors;
+            CalendarColors = await GoogleApiService.GetColorsAsync(calendarService);
         }
 
         private Color GetColor(int c)
@@ -116,7 +110,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         private GoogleCalendarListItem CreateCalendarItem(CalendarListEntry item)
         {
-            var calendarContentItem = new GoogleCalendarListItem()
+            return new GoogleCalendarListItem()
             {
                 IsChecked = false,
                 Summary = item.Summary,
@@ -124,7 +118,6 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 Description = item.Description,
                 BackgroundColor = new SolidColorBrush(GetColor(ColorHelper.ToArgb(item.BackgroundColor)))
             };
-            return calendarContentItem;
         }
     }
 }

@@ -144,7 +144,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             this.Name = Translation.Current["Timelines_GoogleCalendar_NameAndHelp"];
             this.Title = Translation.Current["Timelines_GoogleCalendar_NameAndHelp"];
             this.HelpTopic = WebTopics.HelpAddGoogleTimeline;
-            this.AuthorizeCommand = new DelegateCommand(G_ClickAuthorize);
+            this.AuthorizeCommand = new DelegateCommand(Authorize);
             this.ConnectionErrorHelpTopic = WebTopics.AuthenticationIssues;
         }
 
@@ -171,7 +171,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             this.AuthorizeCommand.CanExecute = first;
         }
 
-        private async void G_ClickAuthorize()
+        private async void Authorize()
         {
             // A new attempt starts with no error, so a success after a failure shows as one.
             Error = null;
@@ -249,7 +249,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         {
             // Validation touches bound properties and raises UI notifications, so it is marshalled
             // onto the dispatcher thread.
-            return await Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke(() => this.G_CanMoveToNextPage()));
+            return await Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke(() => this.AddOrUpdateTimeline()));
         }
 
         private async Task<bool> RequestCredentials(CancellationToken token)
@@ -258,7 +258,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             return mCredentials != null;
         }
 
-        private bool G_CanMoveToNextPage()
+        private bool AddOrUpdateTimeline()
         {
             // Hidden first so a later validation error is shown with a fresh visibility change.
             ConnectionStatusVisible = false;
