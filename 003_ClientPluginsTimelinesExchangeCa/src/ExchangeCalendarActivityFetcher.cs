@@ -29,10 +29,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
 		public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials, Office365CalendarService office365CalenderService,
-            IPE iIpe, Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings globalAppSettings)
+            IPE ipe, Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings globalAppSettings)
         {
             this.timelineEntityFactory = timelineEntityFactory;
-            this.ipe = iIpe;
+            this.ipe = ipe;
 			this.credentials = credentials;
             this.office365CalenderService = office365CalenderService;
 			this.globalAppSettings = globalAppSettings;

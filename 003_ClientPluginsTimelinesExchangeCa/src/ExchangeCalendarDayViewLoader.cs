@@ -28,12 +28,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly IPE ipe;
 		private readonly Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings globalAppSettings;
 
-		public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings globalAppSettings)
+		public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE ipe, Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings globalAppSettings)
         {
             this.timelineEntityFactory = timelineEntityFactory;
             this.credentials = credentials;
             this.office365CalenderService = office365CalenderService;
-            this.ipe = iIpe;
+            this.ipe = ipe;
 			this.globalAppSettings = globalAppSettings;
 		}
         
@@ -50,8 +50,6 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 {
                     foreach (var timeline in timelinesWithTimestamps.Keys)
                     {
-                        Activity[] activities = null;
-
                         // The same shifted range is fetched again for every timeline, so each one
                         // calls the calendar service on its own.
                         var startDate = new DayStartShift().GetShiftedDay(fromLocalTime);
@@ -95,11 +93,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                             }
                         }
                         (timelineEntityFactory as IDisposable)?.Dispose();
-                        activities = [.. list.Cast<Activity>()];
 
                         // Every timeline gets an empty folder array and a null third argument;
                         // only activities vary.
-                        result[timeline] = new DayViewLoadResult(activities, new Folder[0], null);
+                        result[timeline] = new DayViewLoadResult([.. list.Cast<Activity>()], new Folder[0], null);
                     }
                 }
                 catch (Exception ex)

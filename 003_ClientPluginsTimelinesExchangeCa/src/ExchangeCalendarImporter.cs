@@ -35,13 +35,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 // The password is decrypted before use, but the user name is passed on exactly as
                 // it was stored.
-                if (timeline.Properties.TryGetValue(Office365Credentials.UserName, out object userNameDecrypted))
+                if (timeline.Properties.TryGetValue(Office365Credentials.UserName, out object userName))
                 {
                     // The fetch window is padded by a day on each side, so events that start
                     // before the range or end after it are still returned; the activity builder
                     // then clips them back to the range.
                     var office365CalendarItems = ExchangeCalendarService.GetCalendarItems(
-                        (string)userNameDecrypted,
+                        (string)userName,
                         decryptPassword((string)passwordEncrypted),
                         from.AddDays(-1),
                         to.AddDays(1));

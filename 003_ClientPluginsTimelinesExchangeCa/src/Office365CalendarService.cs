@@ -10,18 +10,18 @@ public class Office365CalendarService
 {
     private readonly Office365Authentication _authentication;
 
-    private readonly Office365Credentials _globCredentials;
+    private readonly Office365Credentials _globalCredentials;
 
     private readonly TimelinesMessageClient _timelinesMessageClient;
     private readonly DataAccessApi _dataAccessApi;
 
     public Office365CalendarService(
-        Office365Credentials globCredentials,
+        Office365Credentials globalCredentials,
         Office365Authentication authentication,
         TimelinesMessageClient timelinesMessageClient,
         DataAccessApi dataAccessApi)
     {
-        _globCredentials = globCredentials;
+        _globalCredentials = globalCredentials;
         _authentication = authentication;
         _timelinesMessageClient = timelinesMessageClient;
         _dataAccessApi = dataAccessApi;
@@ -36,7 +36,7 @@ public class Office365CalendarService
         // the shared credentials.
         await RefreshCredentialsOnDemand(timeline).ConfigureAwait(false);
 
-        var calendarData = await _dataAccessApi.GetCalendars(_globCredentials.AccessToken).ConfigureAwait(false);
+        var calendarData = await _dataAccessApi.GetCalendars(_globalCredentials.AccessToken).ConfigureAwait(false);
 
         string[] selectedCalendars = timeline?.SelectedCalendars;
 
@@ -53,18 +53,18 @@ public class Office365CalendarService
             enumeratorData = calendarData.Where(x => x.IsDefault).ToList();
         }
 
-        foreach (var calendarData1 in enumeratorData)
+        foreach (var calendar in enumeratorData)
         {
             // All items for one calendar are collected before it is yielded, so each result
             // carries its complete item list for the range.
-            var sd = await GetCalendarItemsAsync(calendarData1.Id, from, to).ToArrayAsync().ConfigureAwait(false);
+            var items = await GetCalendarItemsAsync(calendar.Id, from, to).ToArrayAsync().ConfigureAwait(false);
 
-            yield return new(calendarData1, sd);
+            yield return new(calendar, items);
         }
 
         async IAsyncEnumerable<CalendarItem> GetCalendarItemsAsync(string calendarId, DateTime itemsFrom, DateTime itemsTo)
         {
-            await foreach (var item in _dataAccessApi.GetCalendarItemsForCalendar(_globCredentials.AccessToken, calendarId, itemsFrom, itemsTo).ConfigureAwait(false))
+            await foreach (var item in _dataAccessApi.GetCalendarItemsForCalendar(_globalCredentials.AccessToken, calendarId, itemsFrom, itemsTo).ConfigureAwait(false))
             {
                 yield return item;
             }
@@ -92,17 +92,15 @@ public class Office365CalendarService
     {
         await RefreshCredentialsOnDemand(timeline).ConfigureAwait(false);
 
-        var entry = await _dataAccessApi.GetCalendars(_globCredentials.AccessToken).ConfigureAwait(false);
-
-        return entry;
+        return await _dataAccessApi.GetCalendars(_globalCredentials.AccessToken).ConfigureAwait(false);
     }
 
     public async Task<Office365CalendarViewModelItem[]> GetCalendarViewModelItems()
     {
         // Called without a timeline, so a renewal here is not saved to any timeline.
-        var entry = await GetCalendars().ConfigureAwait(false);
+        var calendars = await GetCalendars().ConfigureAwait(false);
 
-        return entry.Select(x => new Office365CalendarViewModelItem
+        return calendars.Select(x => new Office365CalendarViewModelItem
             {
                 Id = x.Id,
                 Name = x.Name,
@@ -117,9 +115,7 @@ public class Office365CalendarService
     {
         await RefreshCredentialsOnDemand(timeline).ConfigureAwait(false);
 
-        var entry = await _dataAccessApi.GetCalendarTimeZoneSetting(_globCredentials.AccessToken).ConfigureAwait(false);
-
-        return entry;
+        return await _dataAccessApi.GetCalendarTimeZoneSetting(_globalCredentials.AccessToken).ConfigureAwait(false);
     }
 
     private async Task RefreshCredentialsOnDemand(ExchangeCalendarTimeline timeline, CancellationToken cancellationToken = default)
@@ -128,11 +124,11 @@ public class Office365CalendarService
 
         // Renews when the token has expired or expires within the next five minutes, so a token
         // that is still valid here cannot lapse during the calls that follow.
-        if (_globCredentials.ValidUntilUtc < DateTime.UtcNow.Add(expiryTime))
+        if (_globalCredentials.ValidUntilUtc < DateTime.UtcNow.Add(expiryTime))
         {
             // With no cached token state there is nothing to renew silently, so the user has to
             // sign in again.
-            if (_globCredentials.SerializedTokenCache == null)
+            if (_globalCredentials.SerializedTokenCache == null)
             {
                 // This is a user interactive login.
                 await _authentication.AuthenticateAsync(cancellationToken).ConfigureAwait(false);
@@ -156,16 +152,16 @@ public class Office365CalendarService
 
     private void SaveSession(ExchangeCalendarTimeline timeline)
     {
-        timeline.AccessToken = _globCredentials.AccessToken;
-        timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_globCredentials.ValidUntilUtc);
+        timeline.AccessToken = _globalCredentials.AccessToken;
+        timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_globalCredentials.ValidUntilUtc);
         // The token cache bytes are stored on the timeline widened to one int per byte.
-        timeline.SerializedTokenCache = _globCredentials.SerializedTokenCache.Select(x => (int)x).ToArray();
-        timeline.SerializedTokenCacheFormat = _globCredentials.SerializedTokenCacheFormat;
+        timeline.SerializedTokenCache = _globalCredentials.SerializedTokenCache.Select(x => (int)x).ToArray();
+        timeline.SerializedTokenCacheFormat = _globalCredentials.SerializedTokenCacheFormat;
 
         // Blocks on the save, and the returned timestamp is copied back so the in-memory timeline
         // matches the stored one.
-        var Timelime = _timelinesMessageClient.SaveTimeline(timeline, default).Result;
+        var savedTimeline = _timelinesMessageClient.SaveTimeline(timeline, default).Result;
 
-        timeline.Timestamp = Timelime.Timestamp;
+        timeline.Timestamp = savedTimeline.Timestamp;
     }
 }

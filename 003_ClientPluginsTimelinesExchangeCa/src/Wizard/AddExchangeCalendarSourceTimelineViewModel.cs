@@ -274,7 +274,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 this.CalendarListVisible = false;
                 // Enables the test-connection command again on the UI thread, so the user can
                 // retry after an edit page turned it off.
-                System.Windows.Application.Current.Dispatcher.Invoke<bool>(this.CanAddOrUpdateTimeline);
+                System.Windows.Application.Current.Dispatcher.Invoke<bool>(this.EnableTestConnectionCommand);
                 ApplicationLog.WriteError(e);
             }
             finally
@@ -298,7 +298,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 {
                     // Any blank or non-integer interval is reset to 60 seconds here. This keeps
                     // int.Parse in AddOrUpdateTimeline from throwing.
-                    if (string.IsNullOrEmpty(this.UpdateInterval) || !int.TryParse(this.UpdateInterval, out int result))
+                    if (string.IsNullOrEmpty(this.UpdateInterval) || !int.TryParse(this.UpdateInterval, out _))
                     {
                         this.UpdateInterval = "60";
                     }
@@ -374,8 +374,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 timeline.Color = this.GetTimelineColor();
                 // Removes the older "accessToken" and "loginName" property entries, because the
                 // token now lives in the typed fields.
-                timeline.Properties.TryRemove("accessToken", out object oldAccessToken);
-                timeline.Properties.TryRemove("loginName", out object oldRefreshToken);
+                timeline.Properties.TryRemove("accessToken", out _);
+                timeline.Properties.TryRemove("loginName", out _);
                 if (this.credentials.SerializedTokenCache != null)
                 {
                     // Each byte of the token cache is widened to an int. For example, the bytes
@@ -388,17 +388,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 timeline.SourceAddress = "";
                 // CalendarList is null if the connection never succeeded. Where() then throws, and
                 // the catch reports that through Error.
-                var timelineCalendar = this.CalendarList.Where(x => x.IsChecked).ToArray();
+                var checkedCalendars = this.CalendarList.Where(x => x.IsChecked).ToArray();
                 // At least one calendar is required. When none is checked, the timeline object has
                 // already been changed but is not added or updated.
-                if (!timelineCalendar.Any())
+                if (!checkedCalendars.Any())
                 {
                     ViewHelper.ShowMessage(Application.Current.MainWindow, caption: Translation.Current["Missing information"],message: Translation.Current["You need to select at least one option."], MessageButtons.Ok);
                     this.NoCalendarsSelectedMessageVisible = true;
                     return false;
                 }
                 this.NoCalendarsSelectedMessageVisible = false;
-                timeline.SelectedCalendars = timelineCalendar.Select(x => x.Id).ToArray();
+                timeline.SelectedCalendars = checkedCalendars.Select(x => x.Id).ToArray();
                 if (this.State.EditedTimeline == null)
                 {
                     this.State.AddTimeline(timeline); 
@@ -440,7 +440,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             }
         }
 
-        private bool CanAddOrUpdateTimeline()
+        private bool EnableTestConnectionCommand()
         {
             // This is an assignment, not a comparison. It always enables the command and returns
             // true.
