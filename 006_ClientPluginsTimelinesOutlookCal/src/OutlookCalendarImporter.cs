@@ -62,7 +62,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     foreach (var category in categories)
                     {
                         var group = getNewGroup();
-                        group.DisplayName = category.GetType().InvokeMember("Name", BindingFlags.GetProperty, null, category, new object[] { }).ToString(); ;
+                        group.DisplayName = category.GetType().InvokeMember("Name", BindingFlags.GetProperty, null, category, new object[] { }).ToString();
                         group.Color = OutlookGroups.MapOutlookColorToColor((int)category.GetType().InvokeMember("Color", BindingFlags.GetProperty, null, category, new object[] { }));
                         group.SourceId = group.DisplayName;
                         group.DisplayKey = group.DisplayName;
@@ -101,12 +101,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     outlookCalendarItems.GetType().InvokeMember("Sort", BindingFlags.InvokeMethod, null, outlookCalendarItems, new object[] { "[Start]", false });
                     outlookCalendarItems.GetType().InvokeMember("IncludeRecurrences", BindingFlags.SetProperty, null, outlookCalendarItems, new object[] { true });
 
-                    object filteredEvents = outlookCalendarItems.GetType().InvokeMember("Find", BindingFlags.InvokeMethod, null, outlookCalendarItems, new object[] { filter });
+                    object calendarEvent = outlookCalendarItems.GetType().InvokeMember("Find", BindingFlags.InvokeMethod, null, outlookCalendarItems, new object[] { filter });
                     // Subject groups are keyed by lower-cased subject, so "Standup" and "standup"
                     // share one group, named after whichever came first; the dictionary is rebuilt
                     // per calendar.
                     var eventGroups = new Dictionary<string, Group>();
-                    object calendarEvent = filteredEvents;
                     while (calendarEvent != null)
                     {
                         var start = (DateTime)calendarEvent.GetType().InvokeMember("Start", BindingFlags.GetProperty, null, calendarEvent, null);
@@ -116,7 +115,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         // Timed items are dropped when they fall outside the range or have zero or
                         // negative length; all-day items are dropped when they begin after the
                         // shifted start of the range's day.
-                        if (!allDayEvent && (start > to || end < from || start >= end) || (allDayEvent && DateTimeHelper.FromUnshiftedDateTime(start) > DayStartShiftAppSettingsExtensions.AsStartDate(from, dayStartShift)))
+                        if (!allDayEvent && (start > to || end < from || start >= end) || (allDayEvent && DateTimeHelper.FromUnshiftedDateTime(start) > from.AsStartDate(dayStartShift)))
                         {
                             // Each item is released before moving to the next, because the loop
                             // can visit many COM objects.
@@ -220,7 +219,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// Walks the folder tree and adds every folder whose default item type is 1 as a calendar,
         /// with its path joined by backslashes, such as "Mailbox\Calendar\Team".
         /// </summary>
-        private static void GetCalendarFolders(List<OutlookCalendarFolder> calendars, string folderName, object rootFolders, int iteration)
+        private static void GetCalendarFolders(List<OutlookCalendarFolder> calendars, string folderName, object rootFolders, int depth)
         {
             var folder = rootFolders.GetType().InvokeMember("GetFirst", BindingFlags.InvokeMethod, null, rootFolders, null);
 
@@ -243,8 +242,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     var subFolders = folder.GetType().InvokeMember("Folders", BindingFlags.GetProperty, null, folder, new object[] { });
                     // Descends into calendar folders at any depth, but other folders only at the
                     // top two levels, which keeps large mail trees from being walked in full.
-                    if (itemType == 1 || iteration <= 1)
-                        GetCalendarFolders(calendars, (string.IsNullOrEmpty(folderName) ? name.ToString() : folderName + "\\" + (name != null ? name.ToString() : null)), subFolders, iteration + 1);
+                    if (itemType == 1 || depth <= 1)
+                        GetCalendarFolders(calendars, (string.IsNullOrEmpty(folderName) ? name.ToString() : folderName + "\\" + (name != null ? name.ToString() : null)), subFolders, depth + 1);
                     Marshal.ReleaseComObject(subFolders);
                 }
                 catch (Exception ex)
