@@ -47,8 +47,8 @@ public class InventorRetriever : DocumentRetreiverBase
 
 			var docInfo = new DocumentInfo
 			{
-				DocumentGroupName = (string)Path.GetFileName(fullFileName),
-				DocumentName      = (string)fullFileName
+				DocumentGroupName = Path.GetFileName(fullFileName),
+				DocumentName      = fullFileName
 			};
 
 			docInfo.DocumentType = "Inventor";
