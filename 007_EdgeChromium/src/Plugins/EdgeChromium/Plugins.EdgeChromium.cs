@@ -54,13 +54,7 @@ public class EdgeChromium92UrlRetreiver : IDocumentRetreiver
             documentRetreiver = CreateEdgeChromiumAutomation(application.WindowHandle);
         }
 
-        IAutomationDocumentRetreiver automationDocumentRetreiver = documentRetreiver;
-        if (null == automationDocumentRetreiver)
-        {
-            return null;
-        }
-
-        return automationDocumentRetreiver.GetDocumentFromProcess(application.WindowHandle);
+        return documentRetreiver?.GetDocumentFromProcess(application.WindowHandle);
     }
 
     static bool IsEdgeChromium(string processName, int? productVersion, string mainWindowTitle)
