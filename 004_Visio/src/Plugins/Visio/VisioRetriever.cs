@@ -60,8 +60,8 @@ namespace Plugins.Visio
                     InvokeStatic(ref CallSiteCache.DocumentPropertySite, 8232, typeof(ReflectionDynamicWrapperExtension), document));
                 // If this string check on the path is true, no document is reported, so nothing is
                 // tracked for that state.
-                if (IsTrue(ref CallSiteCache.NotOperationSite,
-                    InvokeStatic(ref CallSiteCache.ComparisonInvokeSite, 8410, typeof(string), documentPath)))
+                if (IsTrue(ref CallSiteCache.IsTrueSite,
+                    InvokeStatic(ref CallSiteCache.PathCheckInvokeSite, 8410, typeof(string), documentPath)))
                 {
                     return null;
                 }
@@ -169,8 +169,8 @@ namespace Plugins.Visio
             public static CallSite<Func<CallSite, object, object>> ActiveObjectGetSite;
             public static CallSite<Func<CallSite, Type, object, object>> DocumentPropertySite;
             public static CallSite<Func<CallSite, object, object>> DocumentGetSite;
-            public static CallSite<Func<CallSite, Type, object, object>> ComparisonInvokeSite;
-            public static CallSite<Func<CallSite, object, bool>> NotOperationSite;
+            public static CallSite<Func<CallSite, Type, object, object>> PathCheckInvokeSite;
+            public static CallSite<Func<CallSite, object, bool>> IsTrueSite;
             public static CallSite<Func<CallSite, Type, object, object>> PathInvokeSite;
             public static CallSite<Func<CallSite, object, string>> ConvertToStringSite;
             public static CallSite<Func<CallSite, object, string>> ConvertNameSite;
