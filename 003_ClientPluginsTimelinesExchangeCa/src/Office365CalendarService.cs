@@ -40,20 +40,20 @@ public class Office365CalendarService
 
         string[] selectedCalendars = timeline?.SelectedCalendars;
 
-        List<Office365CalendarData> enumeratorData;
+        List<Office365CalendarData> calendarsToLoad;
 
         // When the timeline names calendars, only those are loaded; an absent or empty selection
         // falls back to the default calendars.
         if (!selectedCalendars.IsNullOrEmpty())
         {
-            enumeratorData = calendarData.Where(x => selectedCalendars.Contains(x.Id)).ToList();
+            calendarsToLoad = calendarData.Where(x => selectedCalendars.Contains(x.Id)).ToList();
         }
         else
         {
-            enumeratorData = calendarData.Where(x => x.IsDefault).ToList();
+            calendarsToLoad = calendarData.Where(x => x.IsDefault).ToList();
         }
 
-        foreach (var calendar in enumeratorData)
+        foreach (var calendar in calendarsToLoad)
         {
             // All items for one calendar are collected before it is yielded, so each result
             // carries its complete item list for the range.
