@@ -66,6 +66,12 @@ namespace Exchange365WS
             };
         }
 
+        // Requests go through the one shared HttpClient, so this client holds no channel of its
+        // own to close or abort.
+        public void Close() { }
+
+        public void Abort() { }
+
         private static XElement CalendarView(CalendarViewType view) => new XElement(Messages + "CalendarView",
             view.MaxEntriesReturnedSpecified ? new XAttribute("MaxEntriesReturned", view.MaxEntriesReturned) : null,
             new XAttribute("StartDate", XmlConvert.ToString(view.StartDate, XmlDateTimeSerializationMode.Local)),

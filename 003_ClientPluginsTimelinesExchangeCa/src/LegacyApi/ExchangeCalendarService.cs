@@ -26,7 +26,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             // ranges may need splitting.
             var view = new CalendarViewType() { StartDate = from, EndDate = to, MaxEntriesReturned = 1000, MaxEntriesReturnedSpecified = true };
 
-            return FindItems(exchangeServicePortTypeClient, view);
+            try
+            {
+                var items = FindItems(exchangeServicePortTypeClient, view);
+                exchangeServicePortTypeClient.Close();
+                return items;
+            }
+            catch
+            {
+                exchangeServicePortTypeClient.Abort();
+                throw;
+            }
         }
 
         private static IEnumerable<CalendarItemType> FindItems(
