@@ -161,9 +161,7 @@ public class JumpListRecentFileRetriever
     {
         if (sourceFile != null)
         {
-            var fileInfo = new FileInfo(sourceFile);
-            var entry = FileEntry.Create(sourceFile, fileInfo.LastWriteTime);
-            return [entry];
+            return [FileEntry.Create(sourceFile, new FileInfo(sourceFile).LastWriteTime)];
         }
 
         FileInfo[] files = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AutomaticDestinationsFolder))

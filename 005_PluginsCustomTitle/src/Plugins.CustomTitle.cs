@@ -59,7 +59,7 @@ namespace Plugins.CustomTitle
 
                 // A copy in the data directory that still holds the default text carries no user
                 // rules, so it is deleted instead of moved.
-                if (File.ReadAllText(backUpFilePath) == Resource.LocalizedText)
+                if (File.ReadAllText(backUpFilePath) == Resource.EnterTitle)
                 {
                     File.Delete(backUpFilePath);
                     return;
@@ -75,7 +75,7 @@ namespace Plugins.CustomTitle
                 // An existing file holding only the default text is replaced by the data-directory
                 // copy; a file with any other content is kept, and the data-directory copy stays
                 // where it is.
-                if (File.ReadAllText(originFilePath) == Resource.LocalizedText)
+                if (File.ReadAllText(originFilePath) == Resource.EnterTitle)
                 {
                     File.Delete(originFilePath);
                     File.Move(backUpFilePath, originFilePath);
@@ -95,7 +95,7 @@ namespace Plugins.CustomTitle
                 if (File.Exists(filePath) == false)
                 {
                     EnsureDirectoryExists(filePath);
-                    File.WriteAllText(filePath, Resource.LocalizedText);
+                    File.WriteAllText(filePath, Resource.EnterTitle);
                     ApplicationLog.WriteInfo("Created custom title rules file {0}", filePath);
                 }
             }

@@ -49,7 +49,7 @@ namespace Plugins.CustomTitle {
         /// <summary>
         ///   Looks up a localized string similar to Enter title:.
         /// </summary>
-        internal static string LocalizedText {
+        internal static string EnterTitle {
             get {
                 return ResourceManager.GetString("EnterTitle", resourceCulture);
             }
