@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
+using Finkit.ManicTime.Common.Win32.COM;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
 
@@ -35,25 +36,22 @@ public class InventorRetriever : DocumentRetreiverBase
 		dynamic activeDoc = null;
 		try
 		{
-			inventor = Finkit.ManicTime.Common.Win32.COM.MarshalEx.GetActiveObject("Inventor.Application");
+			inventor = MarshalEx.GetActiveObject("Inventor.Application");
 
-			activeDoc = Finkit.ManicTime.Common.Win32.COM.ReflectionDynamicWrapperExtension.AsDynamic(inventor).ActiveDocument;
-			dynamic fullFileName = Finkit.ManicTime.Common.Win32.COM.ReflectionDynamicWrapperExtension.AsDynamic(activeDoc).FullFileName;
+			activeDoc = ReflectionDynamicWrapperExtension.AsDynamic(inventor).ActiveDocument;
+			dynamic fullFileName = ReflectionDynamicWrapperExtension.AsDynamic(activeDoc).FullFileName;
 
 			// Covers a document that has no file name, such as one not yet saved; no entry is
 			// reported for it.
 			if (string.IsNullOrEmpty(fullFileName))
 				return null;
 
-			var docInfo = new DocumentInfo
+			return new DocumentInfo
 			{
 				DocumentGroupName = Path.GetFileName(fullFileName),
-				DocumentName      = fullFileName
+				DocumentName      = fullFileName,
+				DocumentType      = "Inventor"
 			};
-
-			docInfo.DocumentType = "Inventor";
-
-			return docInfo;
 		}
 		finally
 		{
