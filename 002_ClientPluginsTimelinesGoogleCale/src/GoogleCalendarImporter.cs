@@ -6,6 +6,7 @@ using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Reporting.ActivityReport;
 using ManicTime.GoogleCalendar;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
@@ -78,12 +79,8 @@ public class GoogleCalendarImporter
 
                     activity.DisplayName = a.Summary + (string.IsNullOrEmpty(a.Location) ? "" : $" ({a.Location})");
                     var description = a.Description;
-                    activity.DetailsDescription =
-                        Finkit.ManicTime.Shared.Reporting.ActivityReport.ActivityReportActivityDisplayExtensions
-                            .GetPluginDetailsDescription(activity.DisplayName, description);
-                    activity.TooltipDescription =
-                        Finkit.ManicTime.Shared.Reporting.ActivityReport.ActivityReportActivityDisplayExtensions
-                            .GetPluginTooltipDescription(activity.DisplayName, description);
+                    activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(description);
+                    activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(description);
                     activity.Group = group;
                     if (a.IsAllDay == false)
                     {

@@ -130,7 +130,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             }
         }
 
-        private System.Threading.CancellationTokenSource mCancellationTokenSource;
+        private CancellationTokenSource mCancellationTokenSource;
         /// <summary>
         /// New key for each page instance; credentials and the calendar list for a new timeline are
         /// requested under it, and it becomes the timeline's key on finish.
