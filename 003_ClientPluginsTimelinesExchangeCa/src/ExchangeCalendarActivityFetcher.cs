@@ -7,6 +7,7 @@ using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Grammar2;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Time;
@@ -23,18 +24,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
         private readonly ITimelineEntityFactory timelineEntityFactory;
         private readonly Office365Credentials credentials;
-        private readonly Office365CalendarService office365CalenderService;
+        private readonly Office365CalendarService office365CalendarService;
 		private readonly IPE ipe;
-		private readonly Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings globalAppSettings;
+		private readonly GlobalAppSettings globalAppSettings;
 
 		public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory,
-            Office365Credentials credentials, Office365CalendarService office365CalenderService,
-            IPE ipe, Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings globalAppSettings)
+            Office365Credentials credentials, Office365CalendarService office365CalendarService,
+            IPE ipe, GlobalAppSettings globalAppSettings)
         {
             this.timelineEntityFactory = timelineEntityFactory;
             this.ipe = ipe;
 			this.credentials = credentials;
-            this.office365CalenderService = office365CalenderService;
+            this.office365CalendarService = office365CalendarService;
 			this.globalAppSettings = globalAppSettings;
 		}
 
@@ -55,7 +56,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 start = tmp;
             }
 
-            var events = office365CalenderService.GetActivities(start, end, credentials);
+            var events = office365CalendarService.GetActivities(start, end, credentials);
 
             var activities = new List<IActivity>();
             foreach (var @event in events)
@@ -66,11 +67,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 {
                     foreach(var e in me.ChildEvents)
                     {
-                        activities.AddRange(ActivityCreateUtils.CreateActivity(e, office365CalenderService.CalendarIntegrationSettings, () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), globalAppSettings));
+                        activities.AddRange(ActivityCreateUtils.CreateActivity(e, office365CalendarService.CalendarIntegrationSettings, () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), globalAppSettings));
                     }
                 } else
                 {
-                    activities.AddRange(ActivityCreateUtils.CreateActivity(@event, office365CalenderService.CalendarIntegrationSettings, () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), globalAppSettings));
+                    activities.AddRange(ActivityCreateUtils.CreateActivity(@event, office365CalendarService.CalendarIntegrationSettings, () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), globalAppSettings));
                 }
                 (timelineEntityFactory as IDisposable)?.Dispose();
             }

@@ -8,6 +8,7 @@ using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Grammar2;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
@@ -24,15 +25,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
         private readonly ITimelineEntityFactory timelineEntityFactory;
         private readonly Office365Credentials credentials;
-        private readonly Office365CalendarService office365CalenderService;
+        private readonly Office365CalendarService office365CalendarService;
         private readonly IPE ipe;
-		private readonly Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings globalAppSettings;
+		private readonly GlobalAppSettings globalAppSettings;
 
-		public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE ipe, Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings globalAppSettings)
+		public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalendarService, IPE ipe, GlobalAppSettings globalAppSettings)
         {
             this.timelineEntityFactory = timelineEntityFactory;
             this.credentials = credentials;
-            this.office365CalenderService = office365CalenderService;
+            this.office365CalendarService = office365CalendarService;
             this.ipe = ipe;
 			this.globalAppSettings = globalAppSettings;
 		}
@@ -55,7 +56,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         var startDate = new DayStartShift().GetShiftedDay(fromLocalTime);
                         var endDate = new DayStartShift().GetShiftedDay(toLocalTime);
 
-                        var events = office365CalenderService.GetActivities(startDate, endDate, credentials);
+                        var events = office365CalendarService.GetActivities(startDate, endDate, credentials);
 
                         var eventsCount = 0;
                         var list = new List<IActivity>();
@@ -66,12 +67,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                             {
                                 foreach (var e in me.ChildEvents)
                                 {
-                                    activitiesInternal.AddRange(ActivityCreateUtils.CreateActivity(e, office365CalenderService.CalendarIntegrationSettings, () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), globalAppSettings));
+                                    activitiesInternal.AddRange(ActivityCreateUtils.CreateActivity(e, office365CalendarService.CalendarIntegrationSettings, () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), globalAppSettings));
                                 }
                             }
                             else
                             {
-                                activitiesInternal.AddRange(ActivityCreateUtils.CreateActivity(@event, office365CalenderService.CalendarIntegrationSettings, () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), globalAppSettings));
+                                activitiesInternal.AddRange(ActivityCreateUtils.CreateActivity(@event, office365CalendarService.CalendarIntegrationSettings, () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), globalAppSettings));
                             }
                             foreach (var activity in activitiesInternal)
                             {

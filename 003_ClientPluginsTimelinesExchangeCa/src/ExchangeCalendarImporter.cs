@@ -27,7 +27,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             Func<Activity> getNewActivity,
             DateTime from,
             DateTime to,
-            Office365CalendarService office365CalenderService,
+            Office365CalendarService office365CalendarService,
             Func<string, string> decryptPassword,
             TimeSpan dayStartShift)
         {
@@ -53,14 +53,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 // This blocks on async calls through .Result, so the caller's thread waits for
                 // both network round trips to finish.
-                var calendarsWithItems = office365CalenderService
+                var calendarsWithItems = office365CalendarService
                     .GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline)
                     .ToArrayAsync()
                     .Result;
 
                 // The mailbox time zone is fetched so item times can be converted with it, rather
                 // than with the machine's own zone.
-                Office365TimeZone office365TimeZone = office365CalenderService.GetTimezoneSetting(timeline).Result;
+                Office365TimeZone office365TimeZone = office365CalendarService.GetTimezoneSetting(timeline).Result;
 
                 return GetActivities(
                     getNewActivity,

@@ -18,7 +18,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     [Plugin]
     public class ExchangeCalendarPlugin
     {
-        private const string ServiceName = "ManicTime.Plugin.ExchangeCalendar.Name";
+        private const string PluginNameKey = "ManicTime.Plugin.ExchangeCalendar.Name";
 
         public ExchangeCalendarPlugin(
             ITranslator translator,
@@ -32,11 +32,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             TimelineType timelineType = null;
             // This is a function and not a string, so the name is translated again each time it is
             // read.
-            string serviceName() => translator.GetTranslation(ServiceName);
+            string pluginName() => translator.GetTranslation(PluginNameKey);
 
             // The lambda in the factory below captures the variable, and this assignment happens
             // before any timeline can be created.
-            timelineTypeRegistry.RegisterTimeline(timelineType = new TimelineType(pluginContext.Spec, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, serviceName)
+            timelineTypeRegistry.RegisterTimeline(timelineType = new TimelineType(pluginContext.Spec, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, pluginName)
                 .WithAllowMultipleInstances(true));
 
             // The timeline factory, entity factory, source type, loader, fetcher and wizard below

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using Finkit.ManicTime.Client.Main.Logic;
 using Finkit.ManicTime.Client.Timelines.Messaging;
 using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Office365Calendar;
@@ -105,7 +106,7 @@ public class Office365CalendarService
                 Id = x.Id,
                 Name = x.Name,
                 IsChecked = true,
-                CalendarColor = Finkit.ManicTime.Client.Main.Logic.ClientColorHelper.FromArgb(x.Color.IsNullOrEmpty() ? ManicTime.Office365Calendar.Office365DefaultCalendarColor.Get() : ColorHelper.ToArgb(x.Color))
+                CalendarColor = ClientColorHelper.FromArgb(x.Color.IsNullOrEmpty() ? Office365DefaultCalendarColor.Get() : ColorHelper.ToArgb(x.Color))
             })
             .ToArray();
     }

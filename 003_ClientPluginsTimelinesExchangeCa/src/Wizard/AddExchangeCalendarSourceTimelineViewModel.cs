@@ -29,7 +29,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private readonly Office365Authentication office365ActiveAuthentication;
         private readonly Office365Credentials credentials;
 
-        private readonly Office365CalendarService office365CalenderService;
+        private readonly Office365CalendarService office365CalendarService;
         
         private bool defaultLoggedIn;
         private DelegateCommand testConnectionCommand;
@@ -192,12 +192,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             ITimelineFactory timelineFactory,
             Office365Credentials credentials,
             Office365Authentication authentication,
-            Office365CalendarService office365CalenderService)
+            Office365CalendarService office365CalendarService)
         {
             this.timelineFactory = timelineFactory;
             this.credentials = credentials;
             this.office365ActiveAuthentication = authentication;
-            this.office365CalenderService = office365CalenderService;
+            this.office365CalendarService = office365CalendarService;
             this.Name = Translation.Current["Exchange"];
             this.Title = Translation.Current["Exchange"];
             this.UpdateInterval = "60";
@@ -274,7 +274,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 this.CalendarListVisible = false;
                 // Enables the test-connection command again on the UI thread, so the user can
                 // retry after an edit page turned it off.
-                System.Windows.Application.Current.Dispatcher.Invoke<bool>(this.EnableTestConnectionCommand);
+                Application.Current.Dispatcher.Invoke<bool>(this.EnableTestConnectionCommand);
                 ApplicationLog.WriteError(e);
             }
             finally
@@ -294,7 +294,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             // properties and may show a message box.
             return Task.Run<bool>(() =>
             {
-                return System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                return Application.Current.Dispatcher.Invoke(() =>
                 {
                     // Any blank or non-integer interval is reset to 60 seconds here. This keeps
                     // int.Parse in AddOrUpdateTimeline from throwing.
@@ -322,7 +322,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         /// </summary>
         private async Task LoadCalendarViewModelItems()
         {
-            this.CalendarList = await this.office365CalenderService.GetCalendarViewModelItems();
+            this.CalendarList = await this.office365CalendarService.GetCalendarViewModelItems();
             
             var timeline = this.State.EditedTimeline as ExchangeCalendarTimeline;
             if (timeline != null)
