@@ -154,8 +154,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         // either one alone when only one exists, or empty text.
                         activity.TooltipDescription = (string.IsNullOrEmpty(location) && string.IsNullOrEmpty(description)) ? "" : (!string.IsNullOrEmpty(location) ? (!string.IsNullOrEmpty(description) ? ("Location: " + location + Environment.NewLine + description) : ("Location: " + location)) : description);
                         var tooltip = activity.TooltipDescription;
-                        activity.DetailsDescription = ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, tooltip);
-                        activity.TooltipDescription = ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(activity.DisplayName, tooltip);
+                        activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(tooltip);
+                        activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(tooltip);
 
                         // All-day items cover the whole requested range and are marked inactive;
                         // timed items are clipped to it, so 8:00 to 10:00 against a range from

@@ -1,6 +1,5 @@
 using Finkit.ManicTime.Shared.Plugins;
 using Microsoft.Extensions.DependencyInjection;
-using ClientPlugins.Timelines.OutlookCalendar;
 using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
