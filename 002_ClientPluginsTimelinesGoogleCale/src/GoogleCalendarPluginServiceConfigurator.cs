@@ -1,4 +1,3 @@
-using ClientPlugins.Timelines.GoogleCalendar;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Microsoft.Extensions.DependencyInjection;
